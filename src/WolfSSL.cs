@@ -143,11 +143,7 @@ namespace trimpal
         /// </summary>
         public static string FixPath(string inPath)
         {
-            System.Diagnostics.Process current = System.Diagnostics.Process.GetCurrentProcess();
-            string sExecPath = current.MainModule.FileName;
-            int lastSlash = sExecPath.LastIndexOf('\\');
-            string sFPath = sExecPath.Substring(0, lastSlash);
-            return sFPath+"\\"+inPath;
+            return System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, inPath);
         }
         /// <summary>
         /// This never returns null. On any read failure it falls back to the defaults.
