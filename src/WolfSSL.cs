@@ -335,12 +335,18 @@ namespace trimpal
                             numAfrValues = v.values.Count;
                         }
                     }
-                    // Only the AFR column is checked here. The boost and RPM streams are used
-                    // below without a similar check.
                     if (!foundAfrVariable)
                     {
                         Console.WriteLine("Error: Unabled to find AFR parameter named \"" + settings.AFRColumnName + "\" in RTek log." + Environment.NewLine);
                         Console.WriteLine("  Check your log or adjust the AFR parameter search name in settings.xml" + Environment.NewLine);
+                        Console.WriteLine("Press any key to exit." + Environment.NewLine);
+                        Console.ReadKey();
+                        return;
+                    }
+                    if (boostVar == null || rpmVar == null)
+                    {
+                        Console.WriteLine("Error: Unable to find Boost parameter named \"" + settings.BoostColumnName + "\" or RPM parameter named \"" + settings.RPMColumnName + "\" in RTek log." + Environment.NewLine);
+                        Console.WriteLine("  Check your log or adjust the Boost and RPM parameter search names in settings.xml" + Environment.NewLine);
                         Console.WriteLine("Press any key to exit." + Environment.NewLine);
                         Console.ReadKey();
                         return;

@@ -97,11 +97,13 @@ namespace trimpal.Tests
             Assert.Contains("<AFRColumnName>AFR</AFRColumnName>", File.ReadAllText(settingsPath));
         }
 
-        [Fact]
-        public void ReportsAMissingAfrColumn()
+        [Theory]
+        [InlineData("AFC Boost Index,AFC RPM Index,Lambda", "Error: Unabled to find AFR parameter named \"AFR\" in RTek log.")]
+        [InlineData("Boost,AFC RPM Index,AFR", "Error: Unable to find Boost parameter named \"AFC Boost Index\" or RPM")]
+        public void ReportsAMissingColumn(string columns, string message)
         {
-            var output = Analyse("Time,AFC Boost Index,AFC RPM Index,Lambda\n0:00.10,0,0,14.0\n");
-            Assert.Contains("Error: Unabled to find AFR parameter named \"AFR\" in RTek log.", output);
+            var output = Analyse("Time," + columns + "\n0:00.10,0,0,14.0\n");
+            Assert.Contains(message, output);
         }
 
         [Theory]
