@@ -87,7 +87,6 @@ namespace trimpal
                         var lineContents = line.Split(new char[] { ',' });
                         for (int i = 0; i < numVariables; i++)
                         {
-                            var contents = lineContents[i];
                             // special case for time
                             if (i == 0)
                             {
@@ -103,7 +102,7 @@ namespace trimpal
                                 var timeMin = int.Parse(timeMinStr);
                                 var timeSec = int.Parse(timeSecStr);
                                 var timeHundreds = int.Parse(timeHundredthSecStr);
-                                var actualTime = (float)(timeMin * 60.0f + timeSec + timeHundreds * 0.01f);
+                                var actualTime = timeMin * 60.0f + timeSec + timeHundreds * 0.01f;
                                 outDataLog.variableStreams[i].values.Add(actualTime);
                             }
                             else
@@ -398,7 +397,7 @@ namespace trimpal
                                     // gives 7.0 + 7.5 = 14.5.
                                     sum += val / particleArrays[row, col].Count;
                                 }
-                                averagesMap[row, col] = (float)sum;
+                                averagesMap[row, col] = sum;
                             }
                             else
                             {
