@@ -304,12 +304,12 @@ namespace trimpal
                     PrintMap(targetMap, mapHeight, mapWidth, "Target AFR Map");
                     // Each cell collects the raw AFR samples that fall on its boost row and RPM
                     // column.
-                    var particleArrays = new List<float>[mapHeight, mapWidth];
+                    var cellSamples = new List<float>[mapHeight, mapWidth];
                     for (int row = 0; row < mapHeight; row++)
                     {
                         for (int col = 0; col < mapWidth; col++)
                         {
-                            particleArrays[row, col] = new List<float>();
+                            cellSamples[row, col] = new List<float>();
                         }
                     }
                     LoggedVariableStream boostVar = null;
@@ -380,22 +380,22 @@ namespace trimpal
                             return;
                         }
                         var value = afrVar.values[i];
-                        particleArrays[boostIndex, rpmIndex].Add(value);
+                        cellSamples[boostIndex, rpmIndex].Add(value);
                     }
                     var averagesMap = new float[mapHeight, mapWidth];
                     for (int row = 0; row < mapHeight; row++)
                     {
                         for (int col = 0; col < mapWidth; col++)
                         {
-                            if (particleArrays[row, col].Count > 0)
+                            if (cellSamples[row, col].Count > 0)
                             {
                                 float sum = 0.0f;
-                                foreach (var val in particleArrays[row, col])
+                                foreach (var val in cellSamples[row, col])
                                 {
                                     // Each sample is divided before it is added, rather than
                                     // dividing the total once. For samples 14.0 and 15.0 this
                                     // gives 7.0 + 7.5 = 14.5.
-                                    sum += val / particleArrays[row, col].Count;
+                                    sum += val / cellSamples[row, col].Count;
                                 }
                                 averagesMap[row, col] = sum;
                             }
@@ -413,9 +413,9 @@ namespace trimpal
                     {
                         for (int col = 0; col < mapWidth; col++)
                         {
-                            if (particleArrays[row, col].Count > 0)
+                            if (cellSamples[row, col].Count > 0)
                             {
-                                countsMap[row, col] = particleArrays[row, col].Count;
+                                countsMap[row, col] = cellSamples[row, col].Count;
                             }
                             else
                             {
@@ -431,16 +431,16 @@ namespace trimpal
                     {
                         for (int col = 0; col < mapWidth; col++)
                         {
-                            if (particleArrays[row, col].Count > 0)
+                            if (cellSamples[row, col].Count > 0)
                             {
                                 float average = averagesMap[row, col];
                                 // This is the population deviation, divided by n rather than n-1.
                                 // Samples 14.0 and 15.0 around 14.5 give a variance of 0.25 and a
                                 // deviation of 0.5. A cell with a single sample gives 0.
-                                var v = particleArrays[row, col].Select(val => (val - average) * (val - average)).Sum();
-                                var mean = v/particleArrays[row, col].Count;
+                                var squaredDeviationSum = cellSamples[row, col].Select(val => (val - average) * (val - average)).Sum();
+                                var variance = squaredDeviationSum / cellSamples[row, col].Count;
                                 // sqrt
-                                deviationsMap[row, col] = (float)Math.Sqrt(mean);
+                                deviationsMap[row, col] = (float)Math.Sqrt(variance);
                             }
                             else
                             {
